@@ -136,12 +136,11 @@ public sealed class TransferService : IDisposable
     private static TcpListener CreateListener(int port)
     {
         var listener = new TcpListener(IPAddress.Any, port);
-        // On Windows, exclusive use keeps other sockets off the port. Elsewhere, ReuseAddress lets
-        // a restart rebind a port still in TIME_WAIT.
+        // On Windows, exclusive use keeps other sockets off the port. Elsewhere .NET already lets a
+        // restart rebind a port still in TIME_WAIT, and ReuseAddress would also let a second
+        // instance share a port that is in use.
         if (OperatingSystem.IsWindows())
             listener.ExclusiveAddressUse = true;
-        else
-            listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
         return listener;
     }
 
