@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Net;
 using Avalonia.Platform.Storage;
 using TeltaTra.App.ViewModels;
 using TeltaTra.Core.Audio;
@@ -59,7 +60,11 @@ public static class AppServices
         // One id shared by discovery and transfer so peers match both to this instance. It is new
         // on every launch.
         string instanceId = Guid.NewGuid().ToString("N");
-        Lan = new LanBus(instanceId, Settings.DeviceName) { Platform = platform.PlatformName };
+        Lan = new LanBus(instanceId, Settings.DeviceName)
+        {
+            Platform = platform.PlatformName,
+            BroadcastAddress = IPAddress.Parse(Settings.BroadcastAddress),
+        };
         // Evaluated on each query, so it reports whichever book is open at that moment.
         Lan.BookInfoProvider = () => (Session.Book.Id, Session.Book.Title);
         // The name is read through a delegate so renames apply without recreating the service.

@@ -17,6 +17,8 @@ public sealed class AppSettings
     public string? LastSaveFolder { get; set; }
     public bool NetworkEnabled { get; set; } = true;
     public int TransferPort { get; set; } = 47313;
+    /// <summary>Where discovery is broadcast; 127.255.255.255 keeps it on this machine.</summary>
+    public string BroadcastAddress { get; set; } = "255.255.255.255";
     public bool TapToSeekInPlayer { get; set; } = true;
     public bool FillDisplayInPlayer { get; set; }
     public double Volume { get; set; } = 1.0;

@@ -38,11 +38,11 @@ public sealed class PageRenderer : IDisposable
     {
         var page = book.ResolvePage(globalPage);
         if (page == null) return null;
-        var path = page.Value.Doc.Source.ResolvedPath;
+        var path = page.Value.Document.Source.ResolvedPath;
         if (string.IsNullOrEmpty(path)) return null;
         var doc = Open(path);
-        if (doc == null || page.Value.Page >= doc.PageCount) return null;
-        try { return doc.GetPageSize(page.Value.Page); } catch { return null; }
+        if (doc == null || page.Value.LocalPage >= doc.PageCount) return null;
+        try { return doc.GetPageSize(page.Value.LocalPage); } catch { return null; }
     }
 
     /// <summary>Renders the global page to a bitmap that fits in <paramref name="maxWidth"/> x <paramref name="maxHeight"/>

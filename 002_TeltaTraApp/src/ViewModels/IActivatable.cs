@@ -1,14 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Avalonia.Threading;
-using TeltaTra.App.Model;
 using TeltaTra.App.Services;
-using TeltaTra.Core.BMP;
-using TeltaTra.Core.Data;
-using TeltaTra.Core.MusicXml;
-using TeltaTra.Core.Notation;
-using TeltaTra.Core.Scores;
-using TeltaTra.Core.Sync;
 
 namespace TeltaTra.App.ViewModels;
 

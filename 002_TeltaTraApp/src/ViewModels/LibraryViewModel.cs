@@ -353,7 +353,7 @@ public sealed partial class LibraryViewModel : ViewModelBase, IActivatable
         if (name is null) return;
         AppServices.Pages.ClearCache();
         // A null name means the prompt was cancelled. A blank name falls back to "My Songs".
-        Session.Replace(new Book { Title = string.IsNullOrWhiteSpace(name) ? "My Songs" : name.Trim() });
+        Session.Replace(new Book { Title = string.IsNullOrWhiteSpace(name) ? "My Songs" : name.Trim() }, null);
     }
 
     [RelayCommand]

@@ -144,7 +144,7 @@ public sealed partial class MainViewModel : ViewModelBase
         if (choice == "cancel") return false;
         // The embedded form is kept only for a book that already has a path and was last saved
         // embedded.
-        if (choice == "save") return await Library.SaveAsync(keepEmbedded: !string.IsNullOrEmpty(Session.BookPath) && Library.LastSaveEmbedded);
+        if (choice == "save") return await Library.SaveAsync(embedMedia: !string.IsNullOrEmpty(Session.BookPath) && Library.LastSaveEmbedded, forcePicker: false);
         return true;
     }
 

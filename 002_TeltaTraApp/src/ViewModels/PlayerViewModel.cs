@@ -389,7 +389,7 @@ public sealed partial class PlayerViewModel : ViewModelBase, IActivatable
             StatusText = $"Loading {rec.Name}…";
 
             if (!await MediaResolver.EnsureResolvedAsync(rec.Source, AppServices.Platform.CacheDir,
-                    token: cts.Token))
+                    ct: cts.Token))
             {
                 StatusText = $"Audio file not found: {rec.Source.DisplayName}";
                 return;
@@ -892,20 +892,20 @@ public sealed partial class PlayerViewModel : ViewModelBase, IActivatable
 
             var plan = SyncMath.Plan(state, localAtMs, MonoClock.NowMs, DurationMs);
 
-            if (plan.Action == SyncAction.StopAndSeek)
+            if (plan.Action == SyncAction.Pause)
             {
                 if (Audio.State == PlaybackState.Playing) Audio.Pause();
                 // Differences within 180 ms are left alone, so small drift never causes a seek.
                 if (Math.Abs(Audio.PositionMs - plan.PositionMs) > DriftToleranceMs)
                     SeekTo(plan.PositionMs, publish: false);
             }
-            else if (plan.Action == SyncAction.Start)
+            else if (plan.Action == SyncAction.StartAt)
             {
                 if (Audio.State == PlaybackState.Playing) Audio.Pause();
                 SeekTo(plan.PositionMs, publish: false);
                 ScheduleLocalPlay(plan.DelayMs);
             }
-            else if (plan.Action == SyncAction.PlayNow)
+            else if (plan.Action == SyncAction.PlayFrom)
             {
                 if (Audio.State != PlaybackState.Playing)
                 {

@@ -108,12 +108,12 @@ public sealed partial class ShareViewModel : ViewModelBase, IActivatable
     private void UpdateSyncStatus()
     {
         var s = AppServices.Sync;
-        IsLeading = s.Role == SyncRole.Leading;
-        IsFollowing = s.Role == SyncRole.Following;
+        IsLeading = s.Role == SyncRole.Leader;
+        IsFollowing = s.Role == SyncRole.Follower;
         SyncStatus = s.Role switch
         {
-            SyncRole.Leading => "You are leading. Play/pause/seek in the Player is mirrored on followers.",
-            SyncRole.Following => s.ClockSynced
+            SyncRole.Leader => "You are leading. Play/pause/seek in the Player is mirrored on followers.",
+            SyncRole.Follower => s.ClockSynced
                 ? $"Following {s.Leader?.Name ?? "leader"} · clock offset {s.ClockOffsetMs:0} ms · round trip {s.RttMs:0} ms"
                 : $"Following {s.Leader?.Name ?? "leader"} · measuring clock…",
             _ => "Not synchronized. Lead a session, or follow a device that is leading."
@@ -157,7 +157,7 @@ public sealed partial class ShareViewModel : ViewModelBase, IActivatable
         using var progress = AppServices.Dialogs.Progress("Preparing", "Packaging book with media…");
         try
         {
-            await BookPackage.SaveAsync(book, path, progress: new Progress<(string, double)>(p => progress.Report(p.Item2)));
+            await BookPackage.SaveAsync(book, path, embedMedia: true, progress: new Progress<(string, double)>(p => progress.Report(p.Item2)));
             return path;
         }
         catch (Exception ex)
@@ -190,7 +190,7 @@ public sealed partial class ShareViewModel : ViewModelBase, IActivatable
             var progress = new Progress<double>(f => peer.Activity = $"Sending {f:P0}");
             bool ok = await AppServices.Transfer.SendFileAsync(
                 peer.Peer.Address, peer.Peer.TransferPort, path,
-                AppServices.Session.Book.Title, progress);
+                AppServices.Session.Book.Title, progress, CancellationToken.None);
             peer.Activity = ok ? "Sent ✓" : "Declined";
             AddLog(ok ? $"Sent book to {peer.Name}." : $"{peer.Name} declined the book.");
         }
@@ -233,7 +233,7 @@ public sealed partial class ShareViewModel : ViewModelBase, IActivatable
         try
         {
             bool ok = await AppServices.Transfer.RequestBookAsync(
-                peer.Id, peer.Peer.Address, peer.Peer.TransferPort);
+                peer.Id, peer.Peer.Address, peer.Peer.TransferPort, CancellationToken.None);
             // Accepting only starts the transfer. The book arrives later through OnFileReceived.
             peer.Activity = ok ? "Accepted, receiving…" : "Declined";
             AddLog(ok ? $"{peer.Name} agreed to send its book." : $"{peer.Name} declined the request.");
@@ -260,7 +260,7 @@ public sealed partial class ShareViewModel : ViewModelBase, IActivatable
         return await AppServices.Dialogs.ConfirmAsync(
             "Incoming book",
             $"{offer.SenderName} wants to send you \"{offer.Title}\" ({size}).\nAccept?",
-            accept: "Accept", cancel: "Reject");
+            yes: "Accept", no: "Reject");
     }
 
     private async Task<string?> OnRequestAsync(TransferRequest request)
@@ -270,7 +270,7 @@ public sealed partial class ShareViewModel : ViewModelBase, IActivatable
         bool ok = await AppServices.Dialogs.ConfirmAsync(
             "Book requested",
             $"{request.SenderName} asks you to send \"{book.Title}\" (with media). Send it?",
-            accept: "Send", cancel: "Decline");
+            yes: "Send", no: "Decline");
         // Returning null tells the transfer service that the request was declined.
         if (!ok) return null;
         // Package on the UI thread (it uses UI-thread-only session state), hand the path back.

@@ -115,9 +115,9 @@ public sealed class RecordingItemViewModel : ViewModelBase
     /// An unresolved link counts as online rather than missing, so IsMissing and IsOnline are never
     /// both true.
     /// </summary>
-    public bool IsMissing => !Recording.Source.IsResolved && Recording.Source.Kind != MediaSourceKind.Link;
+    public bool IsMissing => !Recording.Source.IsResolved && Recording.Source.Kind != MediaSourceKind.Url;
 
-    public bool IsOnline => Recording.Source.Kind == MediaSourceKind.Link && !Recording.Source.IsResolved;
+    public bool IsOnline => Recording.Source.Kind == MediaSourceKind.Url && !Recording.Source.IsResolved;
     
     /// <summary>
     /// n pages need n - 1 turns: 4 pages need 3, and a single page needs 0. Max keeps a zero page

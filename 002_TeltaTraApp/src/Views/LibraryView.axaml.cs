@@ -1,12 +1,24 @@
+using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Markup.Xaml;
+using Avalonia.Input;
+using TeltaTra.App.ViewModels;
 
 namespace TeltaTra.App.Views;
 
 public partial class LibraryView : UserControl
 {
     /// <summary>
-    /// Builds the controls from LibraryView.axaml; without this call the view stays empty.
+    /// Builds the controls in code (LibraryView.cs); without this call the view stays empty.
     /// </summary>
-    public LibraryView() => AvaloniaXamlLoader.Load(this);
+    public LibraryView()
+    {
+        BuildLayout(this);
+        // Files dropped anywhere go to the view model with the page or song item under the pointer.
+        AddHandler(DragDrop.DropEvent, async (_, e) =>
+        {
+            var target = (e.Source as StyledElement)?.DataContext;
+            if (DataContext is LibraryViewModel vm && e.Data.GetFiles() is { } files)
+                await vm.HandleDroppedFilesAsync(files, target as PageItemViewModel, target as SongItemViewModel);
+        });
+    }
 }

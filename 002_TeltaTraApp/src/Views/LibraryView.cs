@@ -44,7 +44,8 @@ public partial class LibraryView : UserControl
         recentButton.Bind(InputElement.IsEnabledProperty, new Binding("HasRecent"));
         ToolTip.SetTip(recentButton, "Books you opened or saved recently");
         var recentFlyout = new MenuFlyout();
-        recentFlyout.Bind(MenuFlyout.ItemsSourceProperty, new Binding("RecentBooks"));
+        // A flyout has no DataContext of its own, so the list is read through the view.
+        recentFlyout.Bind(MenuFlyout.ItemsSourceProperty, new Binding("DataContext.RecentBooks") { Source = view });
         // Each generated recent-book item needs bindings to its own entry, which a container theme
         // provides. BasedOn keeps the app's MenuItem look. If no such resource is found, BasedOn
         // is null and the items lose their base template.

@@ -1,0 +1,202 @@
+using System.Net;
+using TeltaTra.Core.Networking;
+using Xunit;
+
+namespace TeltaTra.Tests;
+
+public class TransferServiceTests
+{
+    private static (TransferService Service, string Incoming) Start(string id, int port = 0)
+    {
+        string incoming = TestApp.NewFolder();
+        var service = new TransferService(id, () => "Device " + id, incoming);
+        service.Start(port);
+        return (service, incoming);
+    }
+
+    private static string Book(int bytes = 300_000)
+    {
+        string path = Path.Combine(TestApp.NewFolder(), "Set list.pmbook");
+        File.WriteAllBytes(path, Enumerable.Range(0, bytes).Select(i => (byte)i).ToArray());
+        return path;
+    }
+
+    [Fact]
+    public async Task Sent_book_lands_in_the_incoming_folder()
+    {
+        var (sender, _) = Start("a");
+        var (receiver, incoming) = Start("b");
+        TransferOffer? seen = null;
+        receiver.OfferHandler = o => { seen = o; return Task.FromResult(true); };
+        var received = new TaskCompletionSource<string>();
+        receiver.FileReceived += (_, path) => received.TrySetResult(path);
+        string book = Book();
+
+        Assert.True(await sender.SendFileAsync(IPAddress.Loopback, receiver.Port, book, "Set list", null, CancellationToken.None));
+        string path = await received.Task.WaitAsync(TimeSpan.FromSeconds(10));
+
+        Assert.Equal(incoming, Path.GetDirectoryName(path));
+        Assert.Equal(File.ReadAllBytes(book), File.ReadAllBytes(path));
+        Assert.Equal("Device a", seen!.SenderName);
+        Assert.False(seen.WasRequested);
+        sender.Dispose(); receiver.Dispose();
+    }
+
+    [Fact]
+    public async Task Declined_offer_sends_no_bytes()
+    {
+        var (sender, _) = Start("a");
+        var (receiver, incoming) = Start("b");
+        receiver.OfferHandler = _ => Task.FromResult(false);
+
+        Assert.False(await sender.SendFileAsync(IPAddress.Loopback, receiver.Port, Book(), "Set", null, CancellationToken.None));
+        Assert.Empty(Directory.GetFiles(incoming));
+        sender.Dispose(); receiver.Dispose();
+    }
+
+    [Fact]
+    public async Task Requested_book_skips_the_dialog_exactly_once()
+    {
+        var (asker, _) = Start("asker");
+        var (owner, _) = Start("owner");
+        string book = Book(1000);
+        owner.RequestHandler = _ => Task.FromResult<string?>(book);
+        int dialogs = 0;
+        asker.OfferHandler = _ => { dialogs++; return Task.FromResult(false); };
+        var received = new TaskCompletionSource<TransferOffer>();
+        asker.FileReceived += (o, _) => received.TrySetResult(o);
+
+        Assert.True(await asker.RequestBookAsync("owner", IPAddress.Loopback, owner.Port, CancellationToken.None));
+        Assert.True((await received.Task.WaitAsync(TimeSpan.FromSeconds(10))).WasRequested);
+        // A second, unrequested offer from the same device goes through the dialog again.
+        Assert.False(await owner.SendFileAsync(IPAddress.Loopback, asker.Port, book, "again", null, CancellationToken.None));
+        Assert.Equal(1, dialogs);
+        asker.Dispose(); owner.Dispose();
+    }
+
+    [Fact]
+    public async Task Connection_dropped_mid_file_leaves_no_file()
+    {
+        var (receiver, incoming) = Start("b");
+        receiver.OfferHandler = _ => Task.FromResult(true);
+        using (var client = new System.Net.Sockets.TcpClient())
+        {
+            await client.ConnectAsync(IPAddress.Loopback, receiver.Port);
+            var stream = client.GetStream();
+            byte[] header = System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(
+                new { type = "offer", senderId = "x", senderName = "X", fileName = "cut.pmbook", size = 100_000 });
+            await stream.WriteAsync(BitConverter.GetBytes(header.Length));
+            await stream.WriteAsync(header);
+            await stream.ReadExactlyAsync(new byte[4]);     // the reply's length: accepted
+            await stream.WriteAsync(new byte[5000]);
+        }
+        await Task.Delay(500);
+        Assert.Empty(Directory.GetFiles(incoming));
+        receiver.Dispose();
+    }
+
+    [Fact]
+    public void Busy_preferred_port_steps_up()
+    {
+        var (first, _) = Start("a", 47613);
+        var (second, _) = Start("b", 47613);
+        Assert.Equal(47613, second.PreferredPort);
+        Assert.True(second.Port > first.Port && second.Port < 47613 + TransferService.PortAttempts);
+        first.Dispose(); second.Dispose();
+    }
+}
+
+public class LanBusTests
+{
+    private static LanBus Bus(string id, string? title = null)
+    {
+        var bus = new LanBus(id, "Bus " + id)
+        {
+            BroadcastAddress = IPAddress.Parse("127.255.255.255"),
+            Platform = "Linux",
+            TransferPort = 1234,
+            BookInfoProvider = () => ("book-" + id, title),
+        };
+        bus.Start();
+        return bus;
+    }
+
+    private static async Task<PeerInfo?> WaitForPeer(LanBus bus, string id, int ms = 5000)
+    {
+        for (int waited = 0; waited < ms; waited += 50)
+        {
+            if (bus.Peers.FirstOrDefault(p => p.Id == id) is { } peer) return peer;
+            await Task.Delay(50);
+        }
+        return null;
+    }
+
+    [Fact]
+    public async Task Two_buses_see_each_other_on_loopback()
+    {
+        string a = Guid.NewGuid().ToString("N"), b = Guid.NewGuid().ToString("N");
+        using var busA = Bus(a, "Hymns");
+        using var busB = Bus(b);
+
+        var seen = await WaitForPeer(busB, a);
+        Assert.NotNull(seen);
+        Assert.Equal("Bus " + a, seen!.Name);
+        Assert.Equal("Hymns", seen.BookTitle);
+        Assert.Equal(1234, seen.TransferPort);
+        Assert.Equal(IPAddress.Loopback, seen.Address);
+        Assert.NotNull(await WaitForPeer(busA, b));
+        Assert.DoesNotContain(busA.Peers, p => p.Id == a);
+    }
+
+    [Fact]
+    public async Task Packets_for_another_peer_or_with_a_wrong_magic_are_ignored()
+    {
+        string a = Guid.NewGuid().ToString("N"), b = Guid.NewGuid().ToString("N");
+        using var busA = Bus(a);
+        using var busB = Bus(b);
+        var peerB = await WaitForPeer(busA, b);
+        var got = new List<string>();
+        busB.PacketReceived += (p, _) => { lock (got) got.Add(p.Type); };
+
+        await busA.SendToAsync(peerB!, new LanPacket { Type = "mine" });
+        await busA.SendToAsync(new PeerInfo { Id = "someone-else", Address = peerB!.Address, UnicastPort = peerB.UnicastPort },
+            new LanPacket { Type = "theirs" });
+        await busA.SendToAsync(peerB, new LanPacket { Type = "old", Magic = "PMUS0" });
+        await Task.Delay(500);
+
+        lock (got) Assert.Equal(new[] { "mine" }, got);
+    }
+
+    [Fact]
+    public async Task Silent_peers_expire()
+    {
+        string a = Guid.NewGuid().ToString("N"), b = Guid.NewGuid().ToString("N");
+        using var busA = Bus(a);
+        busA.PeerTimeout = TimeSpan.FromSeconds(1);
+        var busB = Bus(b);
+        Assert.NotNull(await WaitForPeer(busA, b));
+        busB.Stop();
+        for (int waited = 0; waited < 8000 && busA.Peers.Any(p => p.Id == b); waited += 100) await Task.Delay(100);
+        Assert.DoesNotContain(busA.Peers, p => p.Id == b);
+    }
+}
+
+public class SyncMathTests
+{
+    [Fact]
+    public void Plans_follow_the_leader()
+    {
+        var paused = SyncMath.Plan(new SyncState { IsPlaying = false, PositionMs = 4000 }, 1000, 2000, 60000);
+        Assert.Equal(new SyncPlan(SyncAction.Pause, 4000, 0), paused);
+
+        var ahead = SyncMath.Plan(new SyncState { IsPlaying = true, PositionMs = 3000 }, 2700, 2000, 60000);
+        Assert.Equal(new SyncPlan(SyncAction.StartAt, 3000, 700), ahead);
+
+        // SyncState's own example: 12000 ms at leader time 5000 is 12500 at 5500.
+        var behind = SyncMath.Plan(new SyncState { IsPlaying = true, PositionMs = 12000 }, 5000, 5500, 60000);
+        Assert.Equal(new SyncPlan(SyncAction.PlayFrom, 12500, 0), behind);
+
+        Assert.Equal(10000, SyncMath.Plan(new SyncState { IsPlaying = true, PositionMs = 9800 }, 0, 1000, 10000).PositionMs);
+        Assert.Equal(10800, SyncMath.Plan(new SyncState { IsPlaying = true, PositionMs = 9800 }, 0, 1000, 0).PositionMs);
+    }
+}
