@@ -17,7 +17,7 @@ namespace TeltaTra.Tests;
 public static class TestApp
 {
     public static readonly string Root = Directory.CreateTempSubdirectory("teltatra-tests-").FullName;
-    public static readonly Picker Picker = new();
+    public static readonly FilePicker Picker = new();
 
     public static AppBuilder BuildAvaloniaApp()
     {
@@ -45,7 +45,7 @@ public static class TestApp
     /// <summary>Waits for the in-app dialog with this title.</summary>
     public static async Task<DialogViewModel> Dialog(string title)
     {
-        await Until(() => AppServices.Dialogs.Current?.Title == title);
+        await Until(() => AppServices.Dialogs.Current is { } d && d.Title == title && !d.Completion.Task.IsCompleted);
         return AppServices.Dialogs.Current!;
     }
 
@@ -60,7 +60,7 @@ public static class TestApp
 /// The host's file picker, answered by the test. Avalonia lets no user type implement its storage
 /// interfaces, so they are served through a runtime proxy.
 /// </summary>
-public sealed class Picker
+public sealed class FilePicker
 {
     public Queue<string[]> Opens { get; } = new();
     public Queue<string?> Saves { get; } = new();

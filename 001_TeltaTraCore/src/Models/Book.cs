@@ -119,9 +119,11 @@ public sealed class Book
     /// </summary>
     public void NormalizeSongs()
     {
-        // Sorted first because each song's end is bounded by the next song's start.
-        Songs.Sort((a, b) => a.StartPage.CompareTo(b.StartPage));
         int max = TotalPages;
+        // Starts are clamped into the book first, then sorted, because each song's end is bounded
+        // by where the next song really starts.
+        foreach (var s in Songs) s.StartPage = max == 0 ? 0 : Math.Clamp(s.StartPage, 0, max - 1);
+        Songs.Sort((a, b) => a.StartPage.CompareTo(b.StartPage));
         for (int i = 0; i < Songs.Count; i++)
         {
             var song = Songs[i];
@@ -129,7 +131,6 @@ public sealed class Book
             // left untouched.
             if (max == 0) { song.StartPage = 0; song.PageCount = 1; continue; }
 
-            song.StartPage = Math.Clamp(song.StartPage, 0, max - 1);
             // Example: with 10 pages and songs at 2 and 6, the first may span 2–5 and the last
             // 6–9.
             int nextStart = i + 1 < Songs.Count ? Songs[i + 1].StartPage - 1 : max - 1;

@@ -97,7 +97,10 @@ public partial class LibraryView : UserControl
         static void AddIconButton(Grid grid, int column, string content, string command, string tip)
         {
             var button = new Button { Content = content, Classes = { "icon" } };
-            button.Bind(Button.CommandProperty, new Binding("DataContext." + command) { ElementName = "Root" });
+            button.Bind(Button.CommandProperty, new Binding("DataContext." + command)
+            {
+                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(LibraryView) },
+            });
             button.Bind(Button.CommandParameterProperty, new Binding());
             ToolTip.SetTip(button, tip);
             Grid.SetColumn(button, column);

@@ -17,7 +17,7 @@ public partial class LibraryView : UserControl
         AddHandler(DragDrop.DropEvent, async (_, e) =>
         {
             var target = (e.Source as StyledElement)?.DataContext;
-            if (DataContext is LibraryViewModel vm && e.Data.GetFiles() is { } files)
+            if (DataContext is LibraryViewModel vm && e.DataTransfer.TryGetFiles() is { } files)
                 await vm.HandleDroppedFilesAsync(files, target as PageItemViewModel, target as SongItemViewModel);
         });
     }
