@@ -530,6 +530,7 @@ public sealed partial class PlayerViewModel : ViewModelBase, IActivatable
         Audio.Pause();
         Audio.Seek(0);
         PositionMs = 0;
+        CurrentPageOffset = 0;
         // Runs a tick at once so the highlight and page follow the reset without waiting for the
         // timer.
         Tick();
@@ -559,6 +560,9 @@ public sealed partial class PlayerViewModel : ViewModelBase, IActivatable
         ms = Math.Clamp(ms, 0, DurationMs > 0 ? DurationMs : Math.Max(0, ms));
         Audio.Seek(ms);
         PositionMs = ms;
+        // The page follows a seek even while paused, when the timer does not turn pages.
+        if (CurrentSong is not null && CurrentRecording is not null)
+            CurrentPageOffset = Math.Clamp(TimingEngine.PageOffsetAt(CurrentRecording, ms), 0, CurrentSong.PageCount - 1);
         Tick();
         if (publish) PublishState();
     }
