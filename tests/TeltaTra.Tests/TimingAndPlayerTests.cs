@@ -1,4 +1,6 @@
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
 using Avalonia.Input;
 using TeltaTra.App.Controls;
 using TeltaTra.App.Services;
@@ -52,8 +54,15 @@ public class TimingAndPlayerTests
     public async Task Editor_transport_plays_pauses_nudges_and_seeks()
     {
         await ThreePageSong();
+        var window = new MainWindow { DataContext = Main };
+        window.Show();
+        // The player loads the file first, so the editor finds it loaded and learns no new duration.
+        await OpenPlayer();
+        Main.NavigateTo(Lib);
         var ed = await OpenEditor();
-        Assert.Equal("0:06.0", ed.DurationText);
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        Assert.Contains(window.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "0:06.0");
+        window.Close();
 
         ed.PlayPauseCommand.Execute(null);
         await Until(() => ed.IsPlaying && ed.PositionMs > 300);

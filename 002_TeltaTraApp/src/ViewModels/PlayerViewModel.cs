@@ -274,6 +274,8 @@ public sealed partial class PlayerViewModel : ViewModelBase, IActivatable
 
     partial void OnCurrentPageOffsetChanged(int value) => OnPropertyChanged(nameof(PageText));
 
+    partial void OnDurationMsChanged(double value) => OnPropertyChanged(nameof(DurationText));
+
     // ------------------------------------------------------------------
     // Songs & recordings
     // ------------------------------------------------------------------

@@ -144,6 +144,8 @@ public sealed partial class TimingEditorViewModel : ViewModelBase, IActivatable
 
     partial void OnIsPlayingChanged(bool value) => OnPropertyChanged(nameof(PlayPauseGlyph));
 
+    partial void OnDurationMsChanged(double value) => OnPropertyChanged(nameof(DurationText));
+
     partial void OnTapAddsMarkerChanged(bool value) =>
         StatusText = value ? "Tap the page where the music currently is to add a marker." : "Tap the page to seek to that spot.";
 
