@@ -106,6 +106,8 @@ public class TransferServiceTests
     }
 }
 
+/// <summary>Beside the App tests, whose device would otherwise hear these buses.</summary>
+[Collection("App")]
 public class LanBusTests
 {
     private static LanBus Bus(string id, string? title = null)
