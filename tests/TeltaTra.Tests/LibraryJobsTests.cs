@@ -343,8 +343,9 @@ public class LibraryJobsTests
         App.App.StartupFile = null;
         Assert.Equal(other, AppServices.Session.BookPath);
 
-        // A vanished file leaves the recent list with a message.
+        // A vanished file leaves the recent list with a message; a new start lists it first.
         File.Delete(path);
+        Assert.Equal(AppServices.Settings.RecentBooks, new LibraryViewModel().RecentBooks.Select(r => r.Path));
         Lib.RefreshRecent();
         var item = Lib.RecentBooks.First(r => r.Path == path);
         item.OpenCommand.Execute(null);

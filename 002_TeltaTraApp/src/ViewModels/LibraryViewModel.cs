@@ -37,6 +37,8 @@ public sealed partial class LibraryViewModel : ViewModelBase, IActivatable
         // RefreshItems.
         Session.BookReplaced += Rebuild;
         Session.BookChanged += RefreshItems;
+        // The remembered books are listed from the start, even when the last one does not reopen.
+        RefreshRecent();
     }
 
     public void Activate() => RefreshItems();
