@@ -109,8 +109,8 @@ public class LibraryJobsTests
 
         static void Drop(Interactive target, string path)
         {
-            var data = new DataObject();
-            data.Set(DataFormats.Files, new[] { (IStorageItem)FilePicker.File(path) });
+            var data = new DataTransfer();
+            data.Add(DataTransferItem.CreateFile(FilePicker.File(path)));
             target.RaiseEvent(new DragEventArgs(DragDrop.DropEvent, data, target, new Point(1, 1), KeyModifiers.None));
         }
     }

@@ -1,5 +1,6 @@
 using System;
 using Avalonia.Controls;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using TeltaTra.App.Services;
 using TeltaTra.App.ViewModels;
