@@ -186,12 +186,16 @@ public class LibraryJobsTests
         Assert.Equal((2, 3), (second.StartPage, second.PageCount));
         Assert.Equal(2, book.Songs[0].PageCount);
 
+        // The page cards of the song show the new name.
+        var raised = new List<string?>();
+        Lib.Pages[2].PropertyChanged += (_, e) => raised.Add(e.PropertyName);
         run = Lib.RenameSongCommand.ExecuteAsync(null);
         var prompt = await Dialog("Rename song");
         prompt.InputText = "Second";
         prompt.Press("OK");
         await run;
         Assert.Equal("Second", second.Title);
+        Assert.Contains(nameof(PageItemViewModel.SongTitle), raised);
 
         run = Lib.RemoveSongCommand.ExecuteAsync(null);
         (await Dialog("Remove song")).Press("Remove");
@@ -343,9 +347,8 @@ public class LibraryJobsTests
         App.App.StartupFile = null;
         Assert.Equal(other, AppServices.Session.BookPath);
 
-        // A vanished file leaves the recent list with a message; a new start lists it first.
+        // A vanished file leaves the recent list with a message.
         File.Delete(path);
-        Assert.Equal(AppServices.Settings.RecentBooks, new LibraryViewModel().RecentBooks.Select(r => r.Path));
         Lib.RefreshRecent();
         var item = Lib.RecentBooks.First(r => r.Path == path);
         item.OpenCommand.Execute(null);

@@ -75,6 +75,8 @@ public class ShareTests
         var item = await Listed(remote);
         Assert.Equal("Other device", item.Name);
         Assert.Equal("Remote · 127.0.0.1 · \"Their book\"", item.Details);
+        Assert.Equal(remote.Transfer.Port, AppServices.Lan.Peers.Single(p => p.Id == remote.Id).TransferPort);
+        Assert.DoesNotContain(Share.Peers, p => p.Id == AppServices.Lan.LocalId);
         Assert.Equal("Our book", (await SeenBy(remote)).BookTitle);
         Assert.Contains(Share.Log, l => l.Contains("Found Other device"));
 
@@ -142,6 +144,7 @@ public class ShareTests
         remote.Transfer.OfferHandler = _ => Task.FromResult(false);
         await Share.BlastCommand.ExecuteAsync(null);
         Assert.Equal("Declined", item.Activity);
+        Assert.Single(Directory.GetFiles(remote.Incoming));
 
         // Incoming: Accept stores it and offers to open it; Reject tells the sender "declined".
         string theirs = await SomeBook("Theirs");
@@ -151,6 +154,7 @@ public class ShareTests
         (await Dialog("Book received")).Press("Open");
         await Until(() => AppServices.Session.Book.Title == "Theirs");
         Assert.StartsWith(AppServices.IncomingDir, AppServices.Session.BookPath);
+        Assert.Equal(File.ReadAllBytes(theirs), File.ReadAllBytes(AppServices.Session.BookPath!));
 
         send = remote.Transfer.SendFileAsync(IPAddress.Loopback, AppServices.Transfer.Port, theirs, "Theirs", null, CancellationToken.None);
         (await Dialog("Incoming book")).Press("Reject");
@@ -216,7 +220,10 @@ public class ShareTests
             Assert.Equal(SyncAction.StartAt, SyncMath.Plan(state, at, MonoClock.NowMs, 5000).Action);
         }
         await Until(() => Main.Player.IsPlaying);
-        Main.Player.PlayPauseCommand.Execute(null);
+        // Leaving the Player pauses it, and the follower is told so, at its position.
+        Main.NavigateTo(Share);
+        await Until(() => { lock (states) return !states.Last().State.IsPlaying; });
+        lock (states) Assert.Equal(AppServices.Audio.PositionMs, states.Last().State.PositionMs, 1d);
         Share.StopSyncCommand.Execute(null);
         remote.Sync.StopFollowing();
         await SeenBy(remote, p => !p.Leading);

@@ -206,6 +206,9 @@ public class TimingAndPlayerTests
 
         p.SliderPosition = 4500;
         Assert.Equal((4500d, 2), (p.PositionMs, p.CurrentPageOffset));
+        // ▶ on the last spread leaves the position where it is.
+        p.TurnPageCommand.Execute("next");
+        Assert.Equal(4500, p.PositionMs);
         p.NudgeCommand.Execute("-5000");
         Assert.Equal(0, p.PositionMs);
         p.NudgeCommand.Execute("5000");
@@ -251,9 +254,21 @@ public class TimingAndPlayerTests
         p.PrevSongCommand.Execute(null);
         Assert.Same(song, p.CurrentSong);
 
-        p.SelectRecordingCommand.Execute(other);
-        Assert.Same(other, p.CurrentRecording);
+        // The recording is chosen in the Player's list, as the view's ComboBox does.
+        p.CurrentRecording = other;
         Assert.True(p.HasMultipleRecordings);
+        await Until(() => p.StatusText == "");
+
+        // The Library removes the current recording and adds another: the Player lists them as
+        // they are now and falls back to the song's first.
+        Main.NavigateTo(Lib);
+        song.Recordings.Remove(other);
+        var third = new Recording { Name = "Third", Source = other.Source };
+        song.Recordings.Add(third);
+        AppServices.Session.MarkDirty();
+        Main.NavigateTo(p);
+        Assert.Equal(song.Recordings, p.Recordings);
+        Assert.Same(song.Recordings[0], p.CurrentRecording);
         Main.NavigateTo(Lib);
     }
 

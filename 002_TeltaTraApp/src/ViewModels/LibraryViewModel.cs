@@ -320,6 +320,8 @@ public sealed partial class LibraryViewModel : ViewModelBase, IActivatable
             p.IsInSong = song is not null;
             p.IsSongStart = song is not null && song.StartPage == p.GlobalIndex;
             p.IsSelectedSong = SelectedSong is not null && SelectedSong.Song.ContainsPage(p.GlobalIndex);
+            // The same Song after a rename raises nothing by itself.
+            p.Refresh();
         }
     }
 

@@ -53,8 +53,10 @@ public sealed partial class PageItemViewModel : ViewModelBase
 
     /// <summary>
     /// SongTitle depends on both Song and IsSongStart, so either change re-raises it. A rename of
-    /// the Song itself is not seen here.
+    /// the Song itself is raised through Refresh.
     /// </summary>
     partial void OnSongChanged(Song? value) => OnPropertyChanged(nameof(SongTitle));
     partial void OnIsSongStartChanged(bool value) => OnPropertyChanged(nameof(SongTitle));
+
+    public void Refresh() => OnPropertyChanged(nameof(SongTitle));
 }

@@ -184,10 +184,11 @@ public sealed partial class PlayerViewModel : ViewModelBase, IActivatable
         _timer.Start();
 
         RebuildSongs();
-        if (CurrentSong is null)
-            SelectSong(Songs.FirstOrDefault(), null);
-        else
-            LoadRecordingAsync(CurrentRecording);
+        // The Library may have changed the song's recordings, and the engine may hold another
+        // file: the recordings are listed again and the pick is loaded, the current one if it is
+        // still there.
+        _loaded = false;
+        SelectSong(CurrentSong ?? Songs.FirstOrDefault(), CurrentRecording);
 
         // Resetting this forces a re-render even if the spread index is unchanged.
         _renderedSpread = -1;
@@ -209,8 +210,9 @@ public sealed partial class PlayerViewModel : ViewModelBase, IActivatable
         Audio.MediaEnded -= OnMediaEnded;
         Audio.DurationChanged -= OnDurationChanged;
         _scheduledStart?.Cancel();
-        // Any error from Pause is ignored so the rest of the teardown still runs.
-        try { if (Audio.State == PlaybackState.Playing) Audio.Pause(); } catch { }
+        // Any error from Pause is ignored so the rest of the teardown still runs. A leader's
+        // followers pause with it.
+        try { if (Audio.State == PlaybackState.Playing) { Audio.Pause(); PublishState(); } } catch { }
         AppServices.Platform.KeepScreenOn(false);
         _overlayTimer.Stop();
         AppServices.Main?.SetImmersive(false);
@@ -609,10 +611,12 @@ public sealed partial class PlayerViewModel : ViewModelBase, IActivatable
     private void TurnPage(string? direction)
     {
         if (CurrentSong is null) return;
-        // Two-page mode turns a whole spread at a time.
+        // Two-page mode turns a whole spread at a time, from the first page of the one shown.
         int step = TwoPages ? 2 : 1;
-        int target = Math.Clamp(CurrentPageOffset + (direction == "next" ? step : -step),
-            0, CurrentSong.PageCount - 1);
+        int first = TwoPages ? TimingEngine.SpreadIndexForPage(CurrentPageOffset) * 2 : CurrentPageOffset;
+        int target = Math.Max(0, first + (direction == "next" ? step : -step));
+        // There is no page after the last one: the position stays where it is.
+        if (target >= CurrentSong.PageCount) return;
 
         // If the recording has timing for that page, jump the audio too: that keeps the
         // "now playing" dot meaningful.
