@@ -27,16 +27,19 @@ public sealed class VlcAudioPlayer : IAudioPlayer
         _player = new MediaPlayer(_vlc);
         _player.Playing += (_, _) =>
         {
+            // Paused while the engine was still starting: it is paused now that it plays.
+            bool playing = State == PlaybackState.Playing;
             if (_pendingSeekMs is { } ms)
             {
                 _pendingSeekMs = null;
                 ThreadPool.QueueUserWorkItem(_ => _player.Time = (long)ms);
-                _clock.Update(ms, true);
+                _clock.Update(ms, playing);
             }
             else
             {
-                _clock.Correct(_player.Time, true, CorrectionToleranceMs);
+                _clock.Correct(_player.Time, playing, CorrectionToleranceMs);
             }
+            if (!playing) ThreadPool.QueueUserWorkItem(_ => _player.SetPause(true));
         };
         _player.TimeChanged += (_, e) =>
         {
@@ -129,7 +132,8 @@ public sealed class VlcAudioPlayer : IAudioPlayer
     public void Seek(double positionMs)
     {
         positionMs = Math.Max(0, DurationMs > 0 ? Math.Min(positionMs, DurationMs) : positionMs);
-        if (State == PlaybackState.Stopped)
+        // A seek before the engine has started replaces the one waiting for it.
+        if (State == PlaybackState.Stopped || _pendingSeekMs is not null)
             _pendingSeekMs = positionMs;
         else
             _player.Time = (long)positionMs;

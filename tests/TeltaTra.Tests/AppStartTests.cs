@@ -24,7 +24,9 @@ public class AppStartTests
 
         var library = window.GetVisualDescendants().OfType<LibraryView>().Single();
         Assert.Contains(library.GetVisualDescendants().OfType<Button>(), b => Equals(b.Content, "📄 Add PDF…"));
-        Assert.NotNull(AppServices.Storage);
+        // The file pickers are the window's, and the remembered books are listed though the last is gone.
+        Assert.Same(window.StorageProvider, AppServices.Storage);
+        Assert.Contains(main.Library.RecentBooks, r => r.Path == TestApp.GoneBook);
 
         main.ShowPlayerCommand.Execute(null);
         Avalonia.Threading.Dispatcher.UIThread.RunJobs();
@@ -44,19 +46,22 @@ public class AppStartTests
 public class AudioPlayerTests
 {
     [Fact]
-    public async Task Plays_a_wav_and_ends()
+    public async Task A_pause_at_once_holds_the_end_stops_and_a_missing_file_is_refused()
     {
-        string wav = TestFiles.Wav(Path.Combine(TestApp.NewFolder(), "tone.wav"), 1.5);
+        string wav = TestFiles.Wav(Path.Combine(TestApp.NewFolder(), "tone.wav"), 1);
         using var player = new VlcAudioPlayer();
-        var ended = new TaskCompletionSource();
+        // The test goes on off LibVLC's event thread, which must not call back into LibVLC.
+        var ended = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         player.MediaEnded += (_, _) => ended.TrySetResult();
 
         await player.LoadAsync(wav);
-        Assert.InRange(player.DurationMs, 1400, 1600);
+        // Paused before the engine reports that it plays: the position holds.
         player.Play();
-        Assert.Equal(PlaybackState.Playing, player.State);
-        await Task.Delay(600);
-        Assert.InRange(player.PositionMs, 200, 1500);
+        player.Pause();
+        double held = player.PositionMs;
+        await Task.Delay(400);
+        Assert.Equal(held, player.PositionMs);
+        player.Play();
         await ended.Task.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Equal(PlaybackState.Stopped, player.State);
         await Assert.ThrowsAsync<FileNotFoundException>(() => player.LoadAsync(wav + ".missing"));

@@ -117,38 +117,39 @@ public class BookTests
 public class MediaResolverTests
 {
     [Fact]
-    public void Cache_path_is_stable_per_address()
-    {
-        var a = MediaSource.FromUrl("https://example.com/music/take.mp3");
-        var b = MediaSource.FromUrl("https://example.com/music/take.mp3");
-        var c = MediaSource.FromUrl("https://example.com/other/take.mp3");
-        string path = MediaResolver.CachePathFor("/cache", a);
-        Assert.Equal(path, MediaResolver.CachePathFor("/cache", b));
-        Assert.NotEqual(path, MediaResolver.CachePathFor("/cache", c));
-        Assert.Equal(Path.Combine("/cache", "downloads"), Path.GetDirectoryName(path));
-        Assert.EndsWith("_take.mp3", path);
-    }
-
-    [Fact]
-    public async Task A_web_page_is_never_cached()
+    public async Task A_download_is_cached_per_address_and_a_web_page_never_is()
     {
         int port = 47900 + Random.Shared.Next(50);
         using var server = new HttpListener();
         server.Prefixes.Add($"http://127.0.0.1:{port}/");
         server.Start();
+        int requests = 0;
         _ = Task.Run(async () =>
         {
-            var ctx = await server.GetContextAsync();
-            ctx.Response.ContentType = "text/html";
-            await ctx.Response.OutputStream.WriteAsync("<html></html>"u8.ToArray());
-            ctx.Response.Close();
+            while (server.IsListening)
+            {
+                HttpListenerContext ctx;
+                try { ctx = await server.GetContextAsync(); } catch { return; }
+                requests++;
+                bool page = ctx.Request.Url!.AbsolutePath.Contains("page");
+                ctx.Response.ContentType = page ? "text/html" : "audio/mpeg";
+                await ctx.Response.OutputStream.WriteAsync(page ? "<html></html>"u8.ToArray() : new byte[100]);
+                ctx.Response.Close();
+            }
         });
         string cache = TestApp.NewFolder();
-        var src = MediaSource.FromUrl($"http://127.0.0.1:{port}/song.mp3");
+        var first = MediaSource.FromUrl($"http://127.0.0.1:{port}/song.mp3");
+        var again = MediaSource.FromUrl($"http://127.0.0.1:{port}/song.mp3");
 
+        Assert.True(await MediaResolver.EnsureResolvedAsync(first, cache));
+        Assert.True(await MediaResolver.EnsureResolvedAsync(again, cache));
+        Assert.Equal((first.ResolvedPath, 1), (again.ResolvedPath, requests));
+
+        var src = MediaSource.FromUrl($"http://127.0.0.1:{port}/page/song.mp3");
         await Assert.ThrowsAsync<InvalidDataException>(() => MediaResolver.EnsureResolvedAsync(src, cache));
         Assert.False(src.IsResolved);
-        Assert.Empty(Directory.GetFiles(Path.Combine(cache, "downloads")));
+        Assert.Single(Directory.GetFiles(Path.Combine(cache, "downloads")));
+        server.Stop();
     }
 }
 

@@ -18,6 +18,8 @@ public static class TestApp
 {
     public static readonly string Root = Directory.CreateTempSubdirectory("teltatra-tests-").FullName;
     public static readonly FilePicker Picker = new();
+    /// <summary>The last book of the settings the program starts with; it is gone.</summary>
+    public static readonly string GoneBook = Path.Combine(Root, "Gone.pmbook");
 
     public static AppBuilder BuildAvaloniaApp()
     {
@@ -25,8 +27,10 @@ public static class TestApp
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
         string settings = Path.Combine(Root, "config", "TeltaTra");
         Directory.CreateDirectory(settings);
-        File.WriteAllText(Path.Combine(settings, "settings.json"),
-            """{ "DeviceName": "Test device", "BroadcastAddress": "127.255.255.255", "TransferPort": 47413 }""");
+        File.WriteAllText(Path.Combine(settings, "settings.json"), $$"""
+            { "DeviceName": "Test device", "BroadcastAddress": "127.255.255.255", "TransferPort": 47413,
+              "RecentBooks": [ "{{GoneBook}}" ], "LastBookPath": "{{GoneBook}}" }
+            """);
         App.App.Platform = new DesktopPlatformServices();
         return AppBuilder.Configure<App.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
     }

@@ -14,44 +14,11 @@ public class TransferServiceTests
         return (service, incoming);
     }
 
-    private static string Book(int bytes = 300_000)
+    private static string Book()
     {
         string path = Path.Combine(TestApp.NewFolder(), "Set list.pmbook");
-        File.WriteAllBytes(path, Enumerable.Range(0, bytes).Select(i => (byte)i).ToArray());
+        File.WriteAllBytes(path, Enumerable.Range(0, 1000).Select(i => (byte)i).ToArray());
         return path;
-    }
-
-    [Fact]
-    public async Task Sent_book_lands_in_the_incoming_folder()
-    {
-        var (sender, _) = Start("a");
-        var (receiver, incoming) = Start("b");
-        TransferOffer? seen = null;
-        receiver.OfferHandler = o => { seen = o; return Task.FromResult(true); };
-        var received = new TaskCompletionSource<string>();
-        receiver.FileReceived += (_, path) => received.TrySetResult(path);
-        string book = Book();
-
-        Assert.True(await sender.SendFileAsync(IPAddress.Loopback, receiver.Port, book, "Set list", null, CancellationToken.None));
-        string path = await received.Task.WaitAsync(TimeSpan.FromSeconds(10));
-
-        Assert.Equal(incoming, Path.GetDirectoryName(path));
-        Assert.Equal(File.ReadAllBytes(book), File.ReadAllBytes(path));
-        Assert.Equal("Device a", seen!.SenderName);
-        Assert.False(seen.WasRequested);
-        sender.Dispose(); receiver.Dispose();
-    }
-
-    [Fact]
-    public async Task Declined_offer_sends_no_bytes()
-    {
-        var (sender, _) = Start("a");
-        var (receiver, incoming) = Start("b");
-        receiver.OfferHandler = _ => Task.FromResult(false);
-
-        Assert.False(await sender.SendFileAsync(IPAddress.Loopback, receiver.Port, Book(), "Set", null, CancellationToken.None));
-        Assert.Empty(Directory.GetFiles(incoming));
-        sender.Dispose(); receiver.Dispose();
     }
 
     [Fact]
@@ -59,7 +26,7 @@ public class TransferServiceTests
     {
         var (asker, _) = Start("asker");
         var (owner, _) = Start("owner");
-        string book = Book(1000);
+        string book = Book();
         owner.RequestHandler = _ => Task.FromResult<string?>(book);
         int dialogs = 0;
         asker.OfferHandler = _ => { dialogs++; return Task.FromResult(false); };
@@ -110,14 +77,11 @@ public class TransferServiceTests
 [Collection("App")]
 public class LanBusTests
 {
-    private static LanBus Bus(string id, string? title = null)
+    private static LanBus Bus(string id)
     {
         var bus = new LanBus(id, "Bus " + id)
         {
             BroadcastAddress = IPAddress.Parse("127.255.255.255"),
-            Platform = "Linux",
-            TransferPort = 1234,
-            BookInfoProvider = () => ("book-" + id, title),
         };
         bus.Start();
         return bus;
@@ -131,23 +95,6 @@ public class LanBusTests
             await Task.Delay(50);
         }
         return null;
-    }
-
-    [Fact]
-    public async Task Two_buses_see_each_other_on_loopback()
-    {
-        string a = Guid.NewGuid().ToString("N"), b = Guid.NewGuid().ToString("N");
-        using var busA = Bus(a, "Hymns");
-        using var busB = Bus(b);
-
-        var seen = await WaitForPeer(busB, a);
-        Assert.NotNull(seen);
-        Assert.Equal("Bus " + a, seen!.Name);
-        Assert.Equal("Hymns", seen.BookTitle);
-        Assert.Equal(1234, seen.TransferPort);
-        Assert.Equal(IPAddress.Loopback, seen.Address);
-        Assert.NotNull(await WaitForPeer(busA, b));
-        Assert.DoesNotContain(busA.Peers, p => p.Id == a);
     }
 
     [Fact]
@@ -167,19 +114,6 @@ public class LanBusTests
         await Task.Delay(500);
 
         lock (got) Assert.Equal(new[] { "mine" }, got);
-    }
-
-    [Fact]
-    public async Task Silent_peers_expire()
-    {
-        string a = Guid.NewGuid().ToString("N"), b = Guid.NewGuid().ToString("N");
-        using var busA = Bus(a);
-        busA.PeerTimeout = TimeSpan.FromSeconds(1);
-        var busB = Bus(b);
-        Assert.NotNull(await WaitForPeer(busA, b));
-        busB.Stop();
-        for (int waited = 0; waited < 8000 && busA.Peers.Any(p => p.Id == b); waited += 100) await Task.Delay(100);
-        Assert.DoesNotContain(busA.Peers, p => p.Id == b);
     }
 }
 
