@@ -7,6 +7,8 @@ using TeltaTra.App.Services;
 using TeltaTra.Desktop;
 
 [assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(TeltaTra.Tests.TestApp))]
+// The tests share one program through AppServices, so they share one application too.
+[assembly: Avalonia.Headless.AvaloniaTestIsolation(Avalonia.Headless.AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace TeltaTra.Tests;
 
