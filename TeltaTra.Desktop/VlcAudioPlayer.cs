@@ -19,6 +19,8 @@ public sealed class VlcAudioPlayer : IAudioPlayer
     private Media? _media;
     /// <summary>A seek asked for while the engine is stopped, applied once it plays.</summary>
     private double? _pendingSeekMs;
+    /// <summary>Guards the state and the waiting seek, which the engine's threads read.</summary>
+    private readonly object _gate = new();
 
     public VlcAudioPlayer()
     {
@@ -28,23 +30,24 @@ public sealed class VlcAudioPlayer : IAudioPlayer
         _player.Playing += (_, _) =>
         {
             // Paused while the engine was still starting: it is paused now that it plays.
-            bool playing = State == PlaybackState.Playing;
-            if (_pendingSeekMs is { } ms)
+            bool playing;
+            double? seek;
+            lock (_gate)
             {
+                playing = State == PlaybackState.Playing;
+                seek = _pendingSeekMs;
                 _pendingSeekMs = null;
-                ThreadPool.QueueUserWorkItem(_ => _player.Time = (long)ms);
-                _clock.Update(ms, playing);
+                if (seek is { } ms) _clock.Update(ms, playing);
+                else _clock.Correct(_player.Time, playing, CorrectionToleranceMs);
             }
-            else
-            {
-                _clock.Correct(_player.Time, playing, CorrectionToleranceMs);
-            }
+            if (seek is { } to) ThreadPool.QueueUserWorkItem(_ => _player.Time = (long)to);
             if (!playing) ThreadPool.QueueUserWorkItem(_ => _player.SetPause(true));
         };
         _player.TimeChanged += (_, e) =>
         {
-            if (State == PlaybackState.Playing && _pendingSeekMs is null)
-                _clock.Correct(e.Time, true, CorrectionToleranceMs);
+            lock (_gate)
+                if (State == PlaybackState.Playing && _pendingSeekMs is null)
+                    _clock.Correct(e.Time, true, CorrectionToleranceMs);
         };
         _player.LengthChanged += (_, e) =>
         {
@@ -54,7 +57,7 @@ public sealed class VlcAudioPlayer : IAudioPlayer
         };
         _player.EndReached += (_, _) =>
         {
-            _clock.Update(DurationMs, false);
+            lock (_gate) _clock.Update(DurationMs, false);
             SetState(PlaybackState.Stopped);
             MediaEnded?.Invoke(this, EventArgs.Empty);
         };
@@ -79,7 +82,7 @@ public sealed class VlcAudioPlayer : IAudioPlayer
     {
         if (!File.Exists(filePath)) throw new FileNotFoundException("The audio file was not found.", filePath);
         _player.Stop();
-        _pendingSeekMs = null;
+        lock (_gate) _pendingSeekMs = null;
         var media = new Media(_vlc, filePath, FromType.FromPath);
         await media.Parse(MediaParseOptions.ParseLocal, cancellationToken: ct);
         ct.ThrowIfCancellationRequested();
@@ -95,55 +98,77 @@ public sealed class VlcAudioPlayer : IAudioPlayer
     public void Play()
     {
         if (_media is null || State == PlaybackState.Playing) return;
-        if (State == PlaybackState.Paused)
+        bool resume = State == PlaybackState.Paused;
+        lock (_gate)
+        {
+            if (!resume)
+            {
+                // A stopped or finished engine starts over from the top, so the position asked for
+                // while stopped is applied once it plays.
+                double start = _pendingSeekMs ?? (_clock.PositionMs < DurationMs ? _clock.PositionMs : 0);
+                _pendingSeekMs = start > 0 ? start : null;
+                _clock.Update(start, false);
+            }
+            // Playing before the engine is asked, so its start report does not take it for paused.
+            _clock.SetRunning(true);
+            State = PlaybackState.Playing;
+        }
+        if (resume)
         {
             _player.SetPause(false);
         }
         else
         {
-            // A stopped or finished engine starts over from the top, so the position asked for
-            // while stopped is applied once it plays.
-            double start = _pendingSeekMs ?? (_clock.PositionMs < DurationMs ? _clock.PositionMs : 0);
-            _pendingSeekMs = start > 0 ? start : null;
             _player.Stop();
             _player.Play();
-            _clock.Update(start, false);
         }
-        _clock.SetRunning(true);
-        SetState(PlaybackState.Playing);
+        StateChanged?.Invoke(this, EventArgs.Empty);
     }
 
     public void Pause()
     {
         if (State != PlaybackState.Playing) return;
+        lock (_gate)
+        {
+            _clock.SetRunning(false);
+            State = PlaybackState.Paused;
+        }
         _player.SetPause(true);
-        _clock.SetRunning(false);
-        SetState(PlaybackState.Paused);
+        StateChanged?.Invoke(this, EventArgs.Empty);
     }
 
     public void Stop()
     {
         _player.Stop();
-        _pendingSeekMs = null;
-        _clock.Update(0, false);
+        lock (_gate)
+        {
+            _pendingSeekMs = null;
+            _clock.Update(0, false);
+        }
         SetState(PlaybackState.Stopped);
     }
 
     public void Seek(double positionMs)
     {
         positionMs = Math.Max(0, DurationMs > 0 ? Math.Min(positionMs, DurationMs) : positionMs);
-        // A seek before the engine has started replaces the one waiting for it.
-        if (State == PlaybackState.Stopped || _pendingSeekMs is not null)
-            _pendingSeekMs = positionMs;
-        else
-            _player.Time = (long)positionMs;
-        _clock.Update(positionMs, State == PlaybackState.Playing);
+        bool waiting;
+        lock (_gate)
+        {
+            // A seek before the engine has started replaces the one waiting for it.
+            waiting = State == PlaybackState.Stopped || _pendingSeekMs is not null;
+            if (waiting) _pendingSeekMs = positionMs;
+            _clock.Update(positionMs, State == PlaybackState.Playing);
+        }
+        if (!waiting) _player.Time = (long)positionMs;
     }
 
     private void SetState(PlaybackState state)
     {
-        if (State == state) return;
-        State = state;
+        lock (_gate)
+        {
+            if (State == state) return;
+            State = state;
+        }
         StateChanged?.Invoke(this, EventArgs.Empty);
     }
 
