@@ -223,7 +223,8 @@ public class ShareTests
         // Leaving the Player pauses it, and the follower is told so, at its position.
         Main.NavigateTo(Share);
         await Until(() => { lock (states) return !states.Last().State.IsPlaying; });
-        lock (states) Assert.Equal(AppServices.Audio.PositionMs, states.Last().State.PositionMs, 1d);
+        // Within the 180 ms that a follower leaves alone.
+        lock (states) Assert.Equal(AppServices.Audio.PositionMs, states.Last().State.PositionMs, 180d);
         Share.StopSyncCommand.Execute(null);
         remote.Sync.StopFollowing();
         await SeenBy(remote, p => !p.Leading);
@@ -235,8 +236,7 @@ public class ShareTests
         await Until(() => leader.Leading);
         Share.FollowCommand.Execute(leader);
         Assert.Same(Main.Player, Main.CurrentView);
-        await Until(() => AppServices.Sync.ClockSynced);
-        Assert.Contains("clock offset", Share.SyncStatus);
+        await Until(() => AppServices.Sync.ClockSynced && Share.SyncStatus.Contains("clock offset"));
 
         async Task Lead(Song song, bool playing, double positionMs)
         {
