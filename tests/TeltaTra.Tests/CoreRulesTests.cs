@@ -251,24 +251,32 @@ public class PositionClockTests
     [Fact]
     public async Task Clock_runs_at_its_rate_pauses_and_resumes()
     {
+        // Each reading is bounded by the times read around it, so a busy machine that holds the
+        // test up between two calls cannot fail it.
         var clock = new PositionClock();
-        double start = MonoClock.NowMs;
+        double t0 = MonoClock.NowMs;
         clock.Update(1000, running: true);
+        double t1 = MonoClock.NowMs;
         await Task.Delay(200);
-        Assert.Equal(1000 + MonoClock.NowMs - start, clock.PositionMs, 5d);
+        double t2 = MonoClock.NowMs, position = clock.PositionMs, t3 = MonoClock.NowMs;
+        Assert.InRange(position, 1000 + t2 - t1, 1000 + t3 - t0);
 
         clock.Rate = 2;
+        t0 = MonoClock.NowMs;
         double before = clock.PositionMs;
-        start = MonoClock.NowMs;
+        t1 = MonoClock.NowMs;
         await Task.Delay(200);
-        Assert.Equal(2 * (MonoClock.NowMs - start), clock.PositionMs - before, 10d);
+        (t2, position, t3) = (MonoClock.NowMs, clock.PositionMs, MonoClock.NowMs);
+        Assert.InRange(position - before, 2 * (t2 - t1), 2 * (t3 - t0));
 
         clock.SetRunning(false);
         double paused = clock.PositionMs;
         await Task.Delay(100);
         Assert.Equal(paused, clock.PositionMs);
+        t0 = MonoClock.NowMs;
         clock.SetRunning(true);
-        Assert.InRange(clock.PositionMs - paused, 0, 50);
+        (position, t1) = (clock.PositionMs, MonoClock.NowMs);
+        Assert.InRange(position - paused, 0, 2 * (t1 - t0));
     }
 
     [Fact]
