@@ -29,7 +29,6 @@ public sealed class VlcAudioPlayer : IAudioPlayer
         _player = new MediaPlayer(_vlc);
         _player.Playing += (_, _) =>
         {
-            // Paused while the engine was still starting: it is paused now that it plays.
             bool playing;
             double? seek;
             lock (_gate)
@@ -41,6 +40,7 @@ public sealed class VlcAudioPlayer : IAudioPlayer
                 else _clock.Correct(_player.Time, playing, CorrectionToleranceMs);
             }
             if (seek is { } to) ThreadPool.QueueUserWorkItem(_ => _player.Time = (long)to);
+            // Paused while the engine was still starting: it is paused now that it plays.
             if (!playing) ThreadPool.QueueUserWorkItem(_ => _player.SetPause(true));
         };
         _player.TimeChanged += (_, e) =>
