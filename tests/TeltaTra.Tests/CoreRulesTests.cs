@@ -37,22 +37,27 @@ public class BookPackageTests
     public async Task Entry_pointing_outside_the_cache_is_not_extracted_and_a_zip_without_book_json_is_refused()
     {
         string dir = TestApp.NewFolder();
-        var book = new Book();
-        book.AddSongAt(0).Recordings.Add(new Recording
-        {
-            Source = new MediaSource { Kind = MediaSourceKind.Embedded, EntryName = "../../escaped.wav", FileName = "escaped.wav" },
-        });
+        // An id of dots alone names no folder of its own.
+        var book = new Book { Id = ".." };
+        var song = book.AddSongAt(0);
+        foreach (string entry in new[] { "../../escaped.wav", "media/take.wav" })
+            song.Recordings.Add(new Recording
+            {
+                Source = new MediaSource { Kind = MediaSourceKind.Embedded, EntryName = entry, FileName = Path.GetFileName(entry) },
+            });
         string path = Path.Combine(dir, "evil.pmbook");
         using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
         {
             using (var w = new StreamWriter(zip.CreateEntry("book.json").Open())) w.Write(BookJson.Serialize(book));
             using (var w = new StreamWriter(zip.CreateEntry("../../escaped.wav").Open())) w.Write("x");
+            using (var w = new StreamWriter(zip.CreateEntry("media/take.wav").Open())) w.Write("x");
         }
         string cache = Path.Combine(dir, "cache");
         var loaded = await BookPackage.LoadAsync(path, cache);
 
         Assert.Null(loaded.Songs[0].Recordings[0].Source.ResolvedPath);
         Assert.False(File.Exists(Path.Combine(dir, "escaped.wav")));
+        Assert.StartsWith(Path.Combine(cache, "file") + Path.DirectorySeparatorChar, loaded.Songs[0].Recordings[1].Source.ResolvedPath);
 
         string plain = Path.Combine(dir, "plain.zip");
         using (var zip = ZipFile.Open(plain, ZipArchiveMode.Create)) zip.CreateEntry("readme.txt");

@@ -213,7 +213,7 @@ public static class BookPackage
             book = BookJson.Deserialize(await reader.ReadToEndAsync(ct));
 
         // Each book extracts into its own cache folder. The id is sanitized so it cannot add path
-        // separators.
+        // separators or name the cache folder itself or its parent.
         string bookCache = Path.GetFullPath(Path.Combine(cacheRoot, Sanitize(book.Id)));
         string packageDir = Path.GetDirectoryName(Path.GetFullPath(path)) ?? "";
 
@@ -289,9 +289,10 @@ public static class BookPackage
     public static string Sanitize(string name)
     {
         char[] invalid = Path.GetInvalidFileNameChars();
-        // Both slash kinds are always replaced, whatever the platform. A name left blank or
-        // whitespace-only becomes "file".
+        // Both slash kinds are always replaced, whatever the platform. A name left blank,
+        // whitespace-only or of dots alone (".", "..", which name a folder or its parent) becomes
+        // "file".
         string cleaned = new(name.Select(c => invalid.Contains(c) || c == '/' || c == '\\' ? '_' : c).ToArray());
-        return string.IsNullOrWhiteSpace(cleaned) ? "file" : cleaned.Trim();
+        return string.IsNullOrWhiteSpace(cleaned) || cleaned.Trim().All(c => c == '.') ? "file" : cleaned.Trim();
     }
 }
