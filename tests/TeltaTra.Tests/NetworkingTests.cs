@@ -38,7 +38,18 @@ public class TransferServiceTests
         // A second, unrequested offer from the same device goes through the dialog again.
         Assert.False(await owner.SendFileAsync(IPAddress.Loopback, asker.Port, book, "again", null, CancellationToken.None));
         Assert.Equal(1, dialogs);
-        asker.Dispose(); owner.Dispose();
+
+        // While a request to the owner at another address waits, a device at this address that
+        // gives the owner's id is asked about like any other.
+        var answer = new TaskCompletionSource<string?>();
+        owner.RequestHandler = _ => answer.Task;
+        var (other, _) = Start("owner");
+        var pending = asker.RequestBookAsync("owner", IPAddress.Parse("127.0.0.2"), owner.Port, CancellationToken.None);
+        Assert.False(await other.SendFileAsync(IPAddress.Loopback, asker.Port, book, "other", null, CancellationToken.None));
+        Assert.Equal(2, dialogs);
+        answer.SetResult(null);
+        Assert.False(await pending);
+        asker.Dispose(); owner.Dispose(); other.Dispose();
     }
 
     [Fact]

@@ -46,10 +46,10 @@ public sealed class TransferService : IDisposable
     public int PreferredPort { get; private set; }
 
     /// <summary>
-    /// Peers we recently asked for a compare; <see cref="HandleOfferAsync"/> removes the entry so
-    /// request/reply exchanges do not leak here.
+    /// Peers we recently asked for a compare, by id and address; <see cref="HandleOfferAsync"/>
+    /// removes the entry so request/reply exchanges do not leak here.
     /// </summary>
-    private readonly HashSet<string> _expectingFrom = new();
+    private readonly HashSet<(string Id, IPAddress Address)> _expectingFrom = new();
 
     /// <summary>Asked to accept a book nobody requested; return true to keep it.</summary>
     public Func<TransferOffer, Task<bool>>? OfferHandler { get; set; }
@@ -220,8 +220,9 @@ public sealed class TransferService : IDisposable
 
         bool accept;
         // Removing the entry means one request admits exactly one offer without the dialog. Later
-        // offers from that peer go to OfferHandler again.
-        lock (_expectingFrom) offer.WasRequested = _expectingFrom.Remove(header.SenderId);
+        // offers from that peer, and offers from another address that give its id, go to
+        // OfferHandler again.
+        lock (_expectingFrom) offer.WasRequested = _expectingFrom.Remove((header.SenderId, from));
         accept = offer.WasRequested;
         // With no OfferHandler, unrequested offers are declined.
         if (!accept && OfferHandler is not null) accept = await OfferHandler(offer);
@@ -387,7 +388,7 @@ public sealed class TransferService : IDisposable
     {
         // Registered before connecting, because the peer's answering offer can arrive on another
         // connection before this method returns.
-        lock (_expectingFrom) _expectingFrom.Add(peerId);
+        lock (_expectingFrom) _expectingFrom.Add((peerId, address));
         try
         {
             using var client = new TcpClient();
@@ -413,14 +414,14 @@ public sealed class TransferService : IDisposable
             // arrives.
             bool accepted = reply?.Accept ?? false;
             if (!accepted)
-                lock (_expectingFrom) _expectingFrom.Remove(peerId);
+                lock (_expectingFrom) _expectingFrom.Remove((peerId, address));
             return accepted;
         }
         catch
         {
             // Cleared on failure so a later unrequested offer from this peer still goes through
             // the dialog.
-            lock (_expectingFrom) _expectingFrom.Remove(peerId);
+            lock (_expectingFrom) _expectingFrom.Remove((peerId, address));
             throw;
         }
     }
