@@ -235,8 +235,9 @@ public sealed class TransferService : IDisposable
         // connection can never leave a truncated book that looks valid.
         var target = UniquePath(Path.Combine(_incomingDir,
             Packaging.BookPackage.Sanitize(string.IsNullOrWhiteSpace(header.FileName) ? "book.pmbook" : header.FileName)));
-        // The temp file sits beside the target, so File.Move stays on one volume.
-        var temp = target + ".part";
+        // The temp file sits beside the target, so File.Move stays on one volume. Its name is this
+        // receive's own, as two books of the same name can arrive at once.
+        var temp = target + "." + Guid.NewGuid().ToString("N") + ".part";
 
         try
         {
@@ -261,8 +262,10 @@ public sealed class TransferService : IDisposable
                     ReceiveProgress?.Invoke(offer, header.Size > 0 ? (double)done / header.Size : 1);
                 }
             }
-            // Overwrite covers a file that appeared at the target after UniquePath chose it.
-            File.Move(temp, target, overwrite: true);
+            // A file that appeared at the target after UniquePath chose it, such as another book of
+            // the same name, is kept: the free name is taken again.
+            target = UniquePath(target);
+            File.Move(temp, target);
         }
         catch
         {
