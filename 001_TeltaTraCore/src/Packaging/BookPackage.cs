@@ -143,7 +143,8 @@ public static class BookPackage
     {
         source = Path.GetFullPath(source);
         target = Path.GetFullPath(target);
-        if (string.Equals(source, target, StringComparison.OrdinalIgnoreCase))
+        // Linux file names differ by case, so there a change of case alone is a move.
+        if (string.Equals(source, target, OperatingSystem.IsLinux() ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase))
             return;
         // The size is read before the move, because the source may be gone afterwards.
         long expected = new FileInfo(source).Length;
