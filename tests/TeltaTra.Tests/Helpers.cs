@@ -84,9 +84,10 @@ public sealed class FilePicker
     public static IStorageFile File(string path) => Proxy.Create<IStorageFile>((name, _) => name switch
     {
         "get_Name" => Path.GetFileName(path),
-        "get_Path" => new Uri(Path.GetFullPath(path)),
+        // An address such as "content://…" stands for a file that has no local path.
+        "get_Path" => path.Contains("://") ? new Uri(path) : new Uri(Path.GetFullPath(path)),
         "OpenReadAsync" => Task.FromResult<Stream>(System.IO.File.OpenRead(path)),
-        "OpenWriteAsync" => Task.FromResult<Stream>(System.IO.File.Create(path)),
+        "OpenWriteAsync" => Task.FromResult<Stream>(path.Contains("://") ? new MemoryStream() : System.IO.File.Create(path)),
         _ => null,
     });
 }

@@ -314,6 +314,12 @@ public class LibraryJobsTests
         Assert.Equal(MediaSourceKind.File, linked.Kind);
         Assert.True(linked.IsResolved);
         Assert.True(new FileInfo(links).Length < new FileInfo(embedded).Length);
+
+        // A picked file with no local path keeps no path in the session: the next Save asks again.
+        Picker.Saves.Enqueue("content://picker/Remote.pmbook");
+        await Lib.SaveLinksAsCommand.ExecuteAsync(null);
+        Assert.False(AppServices.Session.IsDirty);
+        Assert.Null(AppServices.Session.BookPath);
     }
 
     [AvaloniaFact]

@@ -46,7 +46,7 @@ public sealed partial class BookSession : ObservableObject
     /// <summary>
     /// Raises no event; only the path and the dirty flag change.
     /// </summary>
-    public void MarkSaved(string path)
+    public void MarkSaved(string? path)
     {
         BookPath = path;
         IsDirty = false;
