@@ -226,6 +226,11 @@ public class LibraryJobsTests
         Picker.Opens.Enqueue(new[] { Path.Combine(dir, "moved.wav") });
         await Lib.LocateRecordingCommand.ExecuteAsync(null);
         Assert.False(Lib.SelectedRecording!.IsMissing);
+        Picker.Opens.Enqueue(new[] { Path.Combine(dir, "gone.wav") });
+        run = Lib.LocateRecordingCommand.ExecuteAsync(null);
+        (await Dialog("Could not locate recording")).Press("OK");
+        await run;
+        Assert.False(Lib.SelectedRecording!.IsMissing);
 
         run = Lib.RemoveRecordingCommand.ExecuteAsync(null);
         (await Dialog("Remove recording")).Press("Remove");

@@ -1020,9 +1020,16 @@ public sealed partial class LibraryViewModel : ViewModelBase, IActivatable
         var files = await FileImporter.PickAsync("Locate the audio file for “" + SelectedRecording.Name + "”", false, FileImporter.AudioType);
         var file = files.FirstOrDefault();
         if (file is null) return;
-        var src = await FileImporter.ImportAsync(file);
-        SelectedRecording.Recording.Source = src;
-        Session.MarkDirty();
+        try
+        {
+            var src = await FileImporter.ImportAsync(file);
+            SelectedRecording.Recording.Source = src;
+            Session.MarkDirty();
+        }
+        catch (Exception ex)
+        {
+            await AppServices.Dialogs.MessageAsync("Could not locate recording", ex.Message);
+        }
     }
 
     /// <summary>Opens the timing editor. If the song has no recording yet, point at the MP3 list instead.</summary>
