@@ -87,6 +87,9 @@ public sealed class PageRenderer : IDisposable
             var bitmap = ToBitmap(image);
             lock (_gate)
             {
+                // A file that Forget or Dispose dropped while this page rendered is not cached
+                // again under its path.
+                if (!_docs.TryGetValue(path, out var open) || open != pdf) return bitmap;
                 // The same key can render twice concurrently. The first one stored wins, and the
                 // later bitmap is disposed, so each key holds one bitmap.
                 if (_cache.TryGetValue(key, out var raced)) // another task beat us
