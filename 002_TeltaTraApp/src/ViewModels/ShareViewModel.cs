@@ -266,7 +266,8 @@ public sealed partial class ShareViewModel : ViewModelBase, IActivatable
     private async Task<string?> OnRequestAsync(TransferRequest request)
     {
         AddLog($"{request.SenderName} requests your book.");
-        var book = AppServices.Session.Book;
+        // The session is read on the UI thread, where it is changed.
+        var book = await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => AppServices.Session.Book);
         bool ok = await AppServices.Dialogs.ConfirmAsync(
             "Book requested",
             $"{request.SenderName} asks you to send \"{book.Title}\" (with media). Send it?",
