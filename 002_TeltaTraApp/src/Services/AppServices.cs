@@ -88,7 +88,9 @@ public static class AppServices
         catch (Exception ex)
         {
             // Errors go to the status line instead of being thrown; Main may still be null this
-            // early.
+            // early. The bus is not running, so StopNetwork would not close the transfer
+            // listener: it is closed here, and a later start opens it again.
+            Transfer.Stop();
             Main?.SetStatus("Network unavailable: " + ex.Message);
         }
     }
