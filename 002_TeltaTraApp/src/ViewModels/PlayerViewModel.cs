@@ -750,7 +750,8 @@ public sealed partial class PlayerViewModel : ViewModelBase, IActivatable
         // Recorded before the awaits. A later call overwrites it, which makes the check after
         // decoding drop this now-stale result.
         _renderedSpread = spread;
-        _renderedRecordingKey = song.Id + "/" + (two ? "2" : "1");
+        string key = song.Id + "/" + (two ? "2" : "1");
+        _renderedRecordingKey = key;
 
         // In two-page mode each page gets half the width. For example, 1,600 px at scale 2 gives
         // 1,600 px per page.
@@ -765,8 +766,8 @@ public sealed partial class PlayerViewModel : ViewModelBase, IActivatable
                 ? await AppServices.Pages.RenderAsync(book, song.StartPage + pages[1], maxW, maxH)
                 : null;
 
-            // A newer spread may have been requested while we decoded.
-            if (_renderedSpread != spread || song != CurrentSong) return;
+            // A newer spread, or the other page mode, may have been requested while we decoded.
+            if (_renderedSpread != spread || _renderedRecordingKey != key || song != CurrentSong) return;
 
             LeftPage = left;
             RightPage = right;
