@@ -339,7 +339,11 @@ public sealed partial class TimingEditorViewModel : ViewModelBase, IActivatable
                 if (p < PageCount) _ = AppServices.Pages.RenderAsync(book, Song.StartPage + p, maxW, maxH);
             }
         }
-        catch { /* render errors shown as empty page; ignore */ }
+        catch
+        {
+            // Render errors are shown as an empty page, which the LeftPage check above retries.
+            if (_renderedSpread == spread && _renderedTwo == two) { LeftPage = null; RightPage = null; }
+        }
     }
 
     private void RebuildPageTimings()
