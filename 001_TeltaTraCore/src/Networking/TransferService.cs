@@ -233,8 +233,8 @@ public sealed class TransferService : IDisposable
 
         // Write to a temp file and move into place only when complete, so a dropped
         // connection can never leave a truncated book that looks valid.
-        var target = UniquePath(Path.Combine(_incomingDir,
-            Packaging.BookPackage.Sanitize(string.IsNullOrWhiteSpace(header.FileName) ? "book.pmbook" : header.FileName)));
+        var target = Path.Combine(_incomingDir,
+            Packaging.BookPackage.Sanitize(string.IsNullOrWhiteSpace(header.FileName) ? "book.pmbook" : header.FileName));
         // The temp file sits beside the target, so File.Move stays on one volume. Its name is this
         // receive's own, as two books of the same name can arrive at once.
         var temp = target + "." + Guid.NewGuid().ToString("N") + ".part";
@@ -262,8 +262,8 @@ public sealed class TransferService : IDisposable
                     ReceiveProgress?.Invoke(offer, header.Size > 0 ? (double)done / header.Size : 1);
                 }
             }
-            // A file that appeared at the target after UniquePath chose it, such as another book of
-            // the same name, is kept: the free name is taken again.
+            // The free name is chosen only now, so a book of the same name that landed meanwhile is
+            // kept.
             target = UniquePath(target);
             File.Move(temp, target);
         }
