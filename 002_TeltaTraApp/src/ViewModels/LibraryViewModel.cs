@@ -530,14 +530,15 @@ public sealed partial class LibraryViewModel : ViewModelBase, IActivatable
                 await using (var input = File.OpenRead(temp)) await input.CopyToAsync(output);
                 try { File.Delete(temp); } catch { }
                 // This becomes the picked file's URI string, not a file-system path, so the
-                // File.Exists checks below fail: the session keeps no path, so the next Save asks
+                // File.Exists check below fails: the session keeps no path, so the next Save asks
                 // again, and such a save is not added to the recent list.
                 targetPath = pickedFile!.Path.ToString();
             }
 
             LastSaveEmbedded = embedMedia;
-            Session.MarkSaved(File.Exists(targetPath) ? targetPath : null);
-            if (File.Exists(targetPath))
+            bool onDisk = File.Exists(targetPath);
+            Session.MarkSaved(onDisk ? targetPath : null);
+            if (onDisk)
             {
                 AppServices.Settings.AddRecent(targetPath);
                 RefreshRecent();
