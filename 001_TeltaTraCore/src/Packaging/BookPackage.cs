@@ -294,6 +294,7 @@ public static class BookPackage
         // whitespace-only or of dots alone (".", "..", which name a folder or its parent) becomes
         // "file".
         string cleaned = new(name.Select(c => invalid.Contains(c) || c == '/' || c == '\\' ? '_' : c).ToArray());
-        return string.IsNullOrWhiteSpace(cleaned) || cleaned.Trim().All(c => c == '.') ? "file" : cleaned.Trim();
+        string trimmed = cleaned.Trim();
+        return trimmed.All(c => c == '.') ? "file" : trimmed;
     }
 }
