@@ -5,7 +5,7 @@ using TeltaTra.Core.Timing;
 namespace TeltaTra.App.ViewModels;
 
 /// <summary>
-/// A page row in the timing list (timing editing, T3).
+/// A page row in the timing list.
 /// </summary>
 public sealed partial class PageTimingItem : ViewModelBase
 {
@@ -37,7 +37,7 @@ public sealed partial class PageTimingItem : ViewModelBase
 }
 
 /// <summary>
-/// A marker row in the marker list (marker mode, T5/§8.6).
+/// A marker row in the marker list.
 /// </summary>
 public sealed partial class MarkerItem : ViewModelBase
 {
