@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
+using TeltaTra.Core.Networking;
 
 namespace TeltaTra.App.Services;
 
@@ -16,7 +17,7 @@ public sealed class AppSettings
     public string? LastBookPath { get; set; }
     public string? LastSaveFolder { get; set; }
     public bool NetworkEnabled { get; set; } = true;
-    public int TransferPort { get; set; } = 47313;
+    public int TransferPort { get; set; } = TransferService.DefaultPort;
     /// <summary>Where discovery is broadcast; 127.255.255.255 keeps it on this machine.</summary>
     public string BroadcastAddress { get; set; } = "255.255.255.255";
     public bool TapToSeekInPlayer { get; set; } = true;

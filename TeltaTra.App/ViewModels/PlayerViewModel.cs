@@ -822,7 +822,7 @@ public sealed partial class PlayerViewModel : ViewModelBase, IActivatable
             SyncRole.Follower => Sync.ClockSynced
                 ? $"Following {Sync.Leader?.Name ?? "leader"} (±{Sync.RttMs / 2:0} ms)"
                 : (DateTime.UtcNow - Sync.FollowingSince).TotalSeconds > 6
-                    ? $"Following {Sync.Leader?.Name ?? "leader"} – no clock reply yet; both firewalls must allow inbound UDP {47312}"
+                    ? $"Following {Sync.Leader?.Name ?? "leader"} – no clock reply yet; both firewalls must allow inbound UDP {LanBus.DiscoveryPort}"
                     : $"Following {Sync.Leader?.Name ?? "leader"} (syncing clock…)",
             _ => "",
         };

@@ -71,10 +71,10 @@ public sealed partial class ShareViewModel : ViewModelBase, IActivatable
             : "";
         LocalInfo = l.IsRunning
             ? $"This device: {l.LocalName} · {LanBus.LocalIPv4()?.ToString() ?? "no IPv4"} · " +
-              $"discovery UDP {47312} · transfer TCP {tr.Port}{portNote}"
+              $"discovery UDP {LanBus.DiscoveryPort} · transfer TCP {tr.Port}{portNote}"
             : "Network sharing is off.";
         FirewallHint = l.IsRunning
-            ? $"Firewalls must allow inbound UDP {47312} and TCP {tr.Port} from this network on every " +
+            ? $"Firewalls must allow inbound UDP {LanBus.DiscoveryPort} and TCP {tr.Port} from this network on every " +
               "device; the install notes list the exact commands (ufw on Linux, New-NetFirewallRule on Windows)."
             : "";
     }

@@ -87,7 +87,7 @@ public sealed class TransferService : IDisposable
         if (_listener is not null) return;
         Directory.CreateDirectory(_incomingDir);
         // Zero means no preference, and Bind goes straight to a port the OS assigns.
-        PreferredPort = Math.Clamp(preferredPort, 0, 65535);
+        PreferredPort = Math.Clamp(preferredPort, 0, IPEndPoint.MaxPort);
         _cts = new CancellationTokenSource();
         _listener = Bind(PreferredPort);
         // Read back from the socket because Bind may have stepped up or fallen back to an
@@ -110,7 +110,7 @@ public sealed class TransferService : IDisposable
         // Example: 47313 tries 47313–47322. The upper bound stops at 65535, so 65530 tries only
         // six ports.
         if (preferredPort > 0)
-            for (int attempt = 0; attempt < PortAttempts && preferredPort + attempt <= 65535; attempt++)
+            for (int attempt = 0; attempt < PortAttempts && preferredPort + attempt <= IPEndPoint.MaxPort; attempt++)
             {
                 var listener = CreateListener(preferredPort + attempt);
                 try
