@@ -110,7 +110,7 @@ public static class AppServices
     {
         // Each step is isolated so a failing dispose still lets settings be saved.
         try { StopNetwork(); } catch { }
-        try { ((IDisposable)Audio).Dispose(); } catch { }
+        try { Audio.Dispose(); } catch { }
         try { Pages.Dispose(); } catch { }
         Settings.Save();
     }

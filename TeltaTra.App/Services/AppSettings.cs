@@ -71,7 +71,7 @@ public sealed class AppSettings
     {
         RecentBooks.RemoveAll(p => string.Equals(p, path, StringComparison.OrdinalIgnoreCase));
         if (string.Equals(LastBookPath, path, StringComparison.OrdinalIgnoreCase))
-            LastBookPath = System.Linq.Enumerable.FirstOrDefault(RecentBooks);
+            LastBookPath = RecentBooks.FirstOrDefault();
         Save();
     }
 

@@ -101,7 +101,7 @@ public sealed partial class MainViewModel : ViewModelBase
     /// </summary>
     public bool GoBack()
     {
-        if (Dialogs.Current != null) { Dialogs.Current!.Close("cancel"); return true; }
+        if (Dialogs.Current != null) { Dialogs.Current.Close("cancel"); return true; }
         // Leaving immersive mode clears FillDisplay and does not change the view.
         if (IsImmersive) { Player.FillDisplay = false; return true; }
         if (_backStack.Count > 0)

@@ -123,7 +123,7 @@ public sealed class RecordingItemViewModel : ViewModelBase
     /// n pages need n - 1 turns: 4 pages need 3, and a single page needs 0. Max keeps a zero page
     /// count from going negative.
     /// </summary>
-    public int PageTurnsNeeded => System.Math.Max(0, Owner.Song.PageCount - 1);
+    public int PageTurnsNeeded => Math.Max(0, Owner.Song.PageCount - 1);
     
     /// <summary>How many of the book's page turns have been timed.</summary>
     public int PageTurnsSet => Recording.PageTimings.Count(t => t.PageOffset > 0 && t.PageOffset < Owner.Song.PageCount);

@@ -214,7 +214,7 @@ public sealed partial class TimingEditorViewModel : ViewModelBase, IActivatable
     /// </summary>
     private void OnAudioStateChanged(object? sender, EventArgs e) => Dispatcher.UIThread.Post(() =>
     {
-        IsPlaying = Audio.State == Core.Audio.PlaybackState.Playing;
+        IsPlaying = Audio.State == PlaybackState.Playing;
         OnPropertyChanged(nameof(PlayPauseGlyph));
     });
 
@@ -267,7 +267,7 @@ public sealed partial class TimingEditorViewModel : ViewModelBase, IActivatable
         // page is off screen.
         LeftHighlight = hl is { PageOffset: var o } && o == LeftPageOffset ? hl : null;
         // RightPageOffset is -1 when no right page is shown, so nothing matches on the right.
-        RightHighlight = hl is var h && RightPageOffset >= 0 && h is { PageOffset: var ro } && ro == RightPageOffset ? hl : null;
+        RightHighlight = RightPageOffset >= 0 && hl is { PageOffset: var ro } && ro == RightPageOffset ? hl : null;
     }
 
     public void SetViewport(double width, double height, double scale)
@@ -310,7 +310,7 @@ public sealed partial class TimingEditorViewModel : ViewModelBase, IActivatable
         // 1600×2000 pixels per page.
         var maxW = (int)(ViewportWidth * RenderScale / (two ? 2 : 1));
         var maxH = (int)(ViewportHeight * RenderScale);
-        var book = AppServices.Session.Book!;
+        var book = AppServices.Session.Book;
         try
         {
             var left = await AppServices.Pages.RenderAsync(book, Song.StartPage + pages[0], maxW, maxH);
@@ -404,7 +404,7 @@ public sealed partial class TimingEditorViewModel : ViewModelBase, IActivatable
     private void PlayPause()
     {
         if (!_loaded) return;
-        if (Audio.State == Core.Audio.PlaybackState.Playing) Audio.Pause();
+        if (Audio.State == PlaybackState.Playing) Audio.Pause();
         else Audio.Play();
     }
 

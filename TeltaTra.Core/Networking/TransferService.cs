@@ -234,7 +234,7 @@ public sealed class TransferService : IDisposable
         // Write to a temp file and move into place only when complete, so a dropped
         // connection can never leave a truncated book that looks valid.
         var target = Path.Combine(_incomingDir,
-            Packaging.BookPackage.Sanitize(string.IsNullOrWhiteSpace(header.FileName) ? "book.pmbook" : header.FileName));
+            BookPackage.Sanitize(string.IsNullOrWhiteSpace(header.FileName) ? "book.pmbook" : header.FileName));
         // The temp file sits beside the target, so File.Move stays on one volume. Its name is this
         // receive's own, as two books of the same name can arrive at once.
         var temp = target + "." + Guid.NewGuid().ToString("N") + ".part";

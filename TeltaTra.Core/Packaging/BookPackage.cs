@@ -177,7 +177,7 @@ public static class BookPackage
                 // Despite its name, this ends up holding the most recent refused move, and that
                 // message is the one appended if the copy also fails.
                 first = ex;
-                System.Threading.Thread.Sleep(150 * (attempt + 1));
+                Thread.Sleep(150 * (attempt + 1));
             }
         }
         // When moving keeps being refused, copy the finished file instead.

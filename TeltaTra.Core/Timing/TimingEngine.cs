@@ -23,7 +23,7 @@ public static class TimingEngine
         int page = 0;
         // Starts below any real time so the first split reached always wins.
         double latestSplit = double.NegativeInfinity;
-        foreach (PageTiming? pt in recording.PageTimings)
+        foreach (PageTiming pt in recording.PageTimings)
         {
             // Page 0 has no split and starts at zero; splits later than timeMs are not reached
             // yet.
@@ -104,7 +104,7 @@ public static class TimingEngine
         }
         // With splits 10 s, 20 s, 30 s for pages 1 to 3, moving page 2 to 35 s pulls page 3 to 35
         // s; moving it to 5 s pulls page 1 to 5 s.
-        foreach (PageTiming? pt in recording.PageTimings)
+        foreach (PageTiming pt in recording.PageTimings)
         {
             if (pt.PageOffset < pageOffset && pt.TimeMs > timeMs)
             {
@@ -127,7 +127,7 @@ public static class TimingEngine
     public static TimeMarker? CurrentMarker(Recording recording, double timeMs)
     {
         TimeMarker? best = null;
-        foreach (TimeMarker? m in recording.Markers)
+        foreach (TimeMarker m in recording.Markers)
         {
             // >= lets the later of two equal-time markers in list order win.
             if (m.TimeMs <= timeMs && (best == null || m.TimeMs >= best.TimeMs))
@@ -144,7 +144,7 @@ public static class TimingEngine
     public static TimeMarker? NextMarker(Recording recording, double timeMs)
     {
         TimeMarker? best = null;
-        foreach (TimeMarker? m in recording.Markers)
+        foreach (TimeMarker m in recording.Markers)
         {
             if (m.TimeMs > timeMs && (best == null || m.TimeMs < best.TimeMs))
             {
@@ -161,7 +161,7 @@ public static class TimingEngine
     public static TimeMarker? MarkerAfter(Recording recording, TimeMarker marker)
     {
         TimeMarker? after = null;
-        foreach (TimeMarker? candidate in recording.Markers)
+        foreach (TimeMarker candidate in recording.Markers)
         {
             // Skips the marker itself, by reference or by id, and anything earlier.
             if (ReferenceEquals(candidate, marker) || candidate.Id == marker.Id || candidate.TimeMs < marker.TimeMs)
