@@ -671,7 +671,7 @@ public sealed partial class PlayerViewModel : ViewModelBase, IActivatable
     private bool _active;
     private bool _loaded;
     private bool _dragging;
-    private string? _renderedRecordingKey;
+    private string? _renderedSongKey;
     private int _ticks;
     private CancellationTokenSource? _loadCts;
 
@@ -703,7 +703,7 @@ public sealed partial class PlayerViewModel : ViewModelBase, IActivatable
         // The key covers the song and the one- or two-page mode. Switching either re-renders even
         // when the spread number is unchanged.
         string key = CurrentSong.Id + "/" + (TwoPages ? "2" : "1");
-        if (spread != _renderedSpread || key != _renderedRecordingKey)
+        if (spread != _renderedSpread || key != _renderedSongKey)
             RenderSpreadAsync();
 
         var hl = TimingEngine.HighlightAt(CurrentSong, CurrentRecording, PositionMs);
@@ -751,7 +751,7 @@ public sealed partial class PlayerViewModel : ViewModelBase, IActivatable
         // decoding drop this now-stale result.
         _renderedSpread = spread;
         string key = song.Id + "/" + (two ? "2" : "1");
-        _renderedRecordingKey = key;
+        _renderedSongKey = key;
 
         // In two-page mode each page gets half the width. For example, 1,600 px at scale 2 gives
         // 1,600 px per page.
@@ -767,7 +767,7 @@ public sealed partial class PlayerViewModel : ViewModelBase, IActivatable
                 : null;
 
             // A newer spread, or the other page mode, may have been requested while we decoded.
-            if (_renderedSpread != spread || _renderedRecordingKey != key || song != CurrentSong) return;
+            if (_renderedSpread != spread || _renderedSongKey != key || song != CurrentSong) return;
 
             LeftPage = left;
             RightPage = right;

@@ -166,7 +166,7 @@ public static class BookPackage
     /// <summary>Move a finished file over its target, retrying briefly and falling back to copy.</summary>
     private static void MoveIntoPlace(string temp, string path)
     {
-        Exception? first = null;
+        Exception? lastRefusal = null;
         // Four attempts sleep 150, 300, 450 and 600 ms, about 1.5 s in all, before copying is
         // tried.
         for (int attempt = 0; attempt < 4; attempt++)
@@ -174,15 +174,14 @@ public static class BookPackage
             try { File.Move(temp, path, overwrite: true); return; }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
-                // Despite its name, this ends up holding the most recent refused move, and that
-                // message is the one appended if the copy also fails.
-                first = ex;
+                // The most recent refused move's message is the one appended if the copy also fails.
+                lastRefusal = ex;
                 Thread.Sleep(150 * (attempt + 1));
             }
         }
         // When moving keeps being refused, copy the finished file instead.
         try { File.Copy(temp, path, overwrite: true); }
-        catch (Exception ex) { throw new IOException(ProtectedFolderMessage(path) + " (" + (first ?? ex).Message + ")", ex); }
+        catch (Exception ex) { throw new IOException(ProtectedFolderMessage(path) + " (" + (lastRefusal ?? ex).Message + ")", ex); }
     }
 
     /// <summary>A message for library folders that refuse the write, with a way around on Windows.</summary>
