@@ -1,5 +1,4 @@
 using Avalonia;
-using TeltaTra.App;
 
 namespace TeltaTra.Desktop;
 

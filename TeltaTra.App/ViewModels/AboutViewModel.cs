@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Reflection;
-using Avalonia;
 using Avalonia.Platform;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;

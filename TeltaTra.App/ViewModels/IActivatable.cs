@@ -1,8 +1,3 @@
-using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
-using Avalonia.Threading;
-using TeltaTra.App.Services;
-
 namespace TeltaTra.App.ViewModels;
 
 /// <summary>

@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using System.Linq;
-using CommunityToolkit.Mvvm.ComponentModel;
 using TeltaTra.App.Services;
 using TeltaTra.Core.Models;
 

@@ -2,13 +2,8 @@ using System;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
-using Avalonia.Input;
-using Avalonia.Interactivity;
-using Avalonia.Markup.Xaml;
 using Avalonia.Media;
-using Avalonia.Platform.Storage;
 using TeltaTra.App.Converters;
-using TeltaTra.App.ViewModels;
 
 namespace TeltaTra.App.Views;
 

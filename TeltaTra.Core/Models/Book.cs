@@ -1,9 +1,4 @@
-using System.Buffers.Binary;
-using System.IO.Compression;
-using System.Text.Json;
 using System.Text.Json.Serialization;
-using TeltaTra.Core.Networking;
-using TeltaTra.Core.Packaging;
 
 namespace TeltaTra.Core.Models;
 

@@ -1,8 +1,5 @@
-using System.IO.Compression;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using TeltaTra.Core.Networking;
-using TeltaTra.Core.Packaging;
 
 namespace TeltaTra.Core.Models;
 

@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using TeltaTra.Core.Models;
 
 namespace TeltaTra.Core.Packaging;

@@ -2,7 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
 using TeltaTra.App.Services;
-using TeltaTra.App.ViewModels;
 using TeltaTra.App.Views;
 using TeltaTra.Core.Audio;
 using TeltaTra.Desktop;

@@ -4,13 +4,11 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
-using Avalonia.Platform.Storage;
 using Avalonia.VisualTree;
 using TeltaTra.App.Services;
 using TeltaTra.App.ViewModels;
 using TeltaTra.App.Views;
 using TeltaTra.Core.Models;
-using TeltaTra.Core.Packaging;
 using Xunit;
 using static TeltaTra.Tests.TestApp;
 
